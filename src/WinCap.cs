@@ -292,7 +292,7 @@ static class WinCap
                             byte gg = rowData[o + 1];
                             byte r = rowData[o + 2];
                             // The weights sum to 1000, so lum stays within 0..255.
-                            int lum = (b * 299 + gg * 587 + r * 114) / 1000;
+                            int lum = (r * 299 + gg * 587 + b * 114) / 1000;
                             if (lum < minLum) minLum = lum;
                             if (lum > maxLum) maxLum = lum;
                             if (r < minR) minR = r;
