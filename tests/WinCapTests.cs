@@ -15,6 +15,10 @@ using Xunit;
 public class WinCapTests : IDisposable
 {
     static readonly string Dir = AppDomain.CurrentDomain.BaseDirectory;
+    // The stand-in for user32, dwmapi and winmm, built in stubs/ of this checkout.
+    static readonly string Stubs = FindStubs(Dir);
+    static readonly MethodInfo CuadroVacio = Assembly.LoadFrom(Path.Combine(Dir, "WinCap.exe")).GetType("WinCap")
+        .GetMethod("CuadroVacio", BindingFlags.NonPublic | BindingFlags.Static);
     readonly List<Process> started = new List<Process>();
     readonly List<string> files = new List<string>();
 
@@ -27,6 +31,12 @@ public class WinCapTests : IDisposable
         foreach (var f in files) File.Delete(f);
     }
 
+    static string FindStubs(string d)
+    {
+        while (!Directory.Exists(Path.Combine(d, "stubs"))) d = Path.GetDirectoryName(d.TrimEnd('/'));
+        return Path.Combine(d, "stubs");
+    }
+
     Process Start(string program, string args)
     {
         var si = new ProcessStartInfo(program, args)
@@ -36,10 +46,7 @@ public class WinCapTests : IDisposable
             RedirectStandardError = true,
             StandardOutputEncoding = Encoding.UTF8,
         };
-        // The stand-in for user32, dwmapi and winmm, built in stubs/ of this checkout.
-        string d = Dir;
-        while (!Directory.Exists(Path.Combine(d, "stubs"))) d = Path.GetDirectoryName(d.TrimEnd('/'));
-        si.EnvironmentVariables["LD_LIBRARY_PATH"] = Path.Combine(d, "stubs");
+        si.EnvironmentVariables["LD_LIBRARY_PATH"] = Stubs;
         var p = Process.Start(si);
         started.Add(p);
         return p;
@@ -196,9 +203,7 @@ public class WinCapTests : IDisposable
                 g.FillRectangle(l, 0, 0, 16, 32);
                 g.FillRectangle(r, 16, 0, 16, 32);
             }
-            var m = Assembly.LoadFrom(Path.Combine(Dir, "WinCap.exe")).GetType("WinCap")
-                .GetMethod("CuadroVacio", BindingFlags.NonPublic | BindingFlags.Static);
-            return (bool)m.Invoke(null, new object[] { bmp });
+            return (bool)CuadroVacio.Invoke(null, new object[] { bmp });
         }
     }
 
