@@ -515,15 +515,15 @@ static class WinCap
                                 statDWM++;
                                 gFrame.CompositingMode = System.Drawing.Drawing2D.CompositingMode.SourceCopy;
                                 gFrame.DrawImage(resized, new Rectangle(0, 0, cw, ch), offX, offY, cw, ch, GraphicsUnit.Pixel);
-                                // A good full render counts as a good capture and restarts both
-                                // timers.
-                                if (!CuadroVacio(frame)) { capturaBuena = true; swapFallbackTick = Environment.TickCount; ultimoVacioTick = 0; }
+                                // A good full render counts as a good capture: it is sent, kept as
+                                // the fallback, and restarts both timers.
+                                if (!CuadroVacio(frame)) { vacio = false; capturaBuena = true; swapFallbackTick = Environment.TickCount; ultimoVacioTick = 0; }
                             }
                             // Swaps to the mirroring app's main window once frames have stayed
                             // empty for more than 1200 ms, e.g. first empty frame at tick 5000 and
                             // still empty at 6300. The continue skips the pacing sleep, so the new
                             // window is captured at once.
-                            if (ventanaPrincipal != IntPtr.Zero && !malo && ultimoVacioTick != 0 && Environment.TickCount - ultimoVacioTick > 1200)
+                            if (ventanaPrincipal != IntPtr.Zero && !malo && !swapUsado && ultimoVacioTick != 0 && Environment.TickCount - ultimoVacioTick > 1200)
                             {
                                 malo = true;
                                 h = ventanaPrincipal;
@@ -626,6 +626,8 @@ static class WinCap
                             catch { }
                         }
                     }
+                    // The reader closed stdout: the capture ends.
+                    catch (IOException) { return; }
                     catch (Exception) { }
                     // Sleeps the rest of the interval, e.g. 100 ms with 30 ms spent sleeps 70. The
                     // sleep is at least 1 ms even when the iteration overran.

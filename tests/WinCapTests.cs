@@ -85,7 +85,7 @@ public class WinCapTests : IDisposable
         return p.ExitCode;
     }
 
-    // Reads count frames from a capture, for 15 s at the most, then ends it.
+    // Reads count frames from a capture, for 15 s at the most, then closes its stdout.
     List<Bitmap> Capture(long hwnd, int maxW, int count)
     {
         var p = Start("mono", Path.Combine(Dir, "WinCap.exe") + " capture " + hwnd + " 10 " + maxW);
@@ -108,6 +108,9 @@ public class WinCapTests : IDisposable
             // The stream ended early: fewer frames come back.
             catch (Exception e) when (e is ArgumentException || e is IndexOutOfRangeException) { }
         }
+        // Closing the reader's end ends the capture.
+        r.Close();
+        Assert.True(p.WaitForExit(5000), "the capture goes on after its reader is gone");
         return frames;
     }
 
@@ -173,6 +176,11 @@ public class WinCapTests : IDisposable
         Windows(Window(".a", "under", "300x200+400+250", "red") + "update\n"
             + Window(".b", "cover", "400x300+350+200", "blue"));
         AssertFrames(Capture(Hwnd("under"), 0, 5), 300, 200, Color.Red);
+        // Covered all but the black line through its centre: the screen copy is empty, so each
+        // frame is the full render, sent and then resent.
+        Windows(Window(".c", "holed", "300x200+10+10", "red") + "update\n"
+            + "toplevel .l -bg black\nwm geometry .l 150x200+10+10\ntoplevel .r -bg black\nwm geometry .r 149x200+161+10\n");
+        AssertFrames(Capture(Hwnd("holed"), 0, 5), 300, 200, Color.Red);
     }
 
     [Fact]
