@@ -9,7 +9,7 @@ using System.Text;
 using System.Threading;
 
 // wincap: captura frames de una ventana y los vuelca al stdout con el protocolo
-//  [4 bytes longitud little-endian][JPEG] repetido (hasta que cierren stdin/proceso).
+//  [4 bytes longitud little-endian][JPEG] repetido (hasta que cierren stdout o el proceso).
 //
 // Captura (en este orden de preferencia):
 //  1) Copia de pantalla del area cliente si la ventana esta visible y no tapada.
@@ -175,7 +175,7 @@ static class WinCap
         try
         {
             // A process that has exited throws and counts as not mirroring.
-            string nombre = System.Diagnostics.Process.GetProcessById((int)pid).ProcessName.ToLowerInvariant();
+            string nombre = Process.GetProcessById((int)pid).ProcessName.ToLowerInvariant();
             foreach (var m in PROCESOS_ESPEJO)
             {
                 // Substring match on the lowercased process name, so longer names that contain an
@@ -390,7 +390,7 @@ static class WinCap
                         int ww = r.Right - r.Left, hh = r.Bottom - r.Top;
                         if (ww <= 0 || hh <= 0) { Thread.Sleep(120); continue; }
 
-                        POINT cp = new POINT(); cp.X = 0; cp.Y = 0;
+                        POINT cp = new POINT();
                         int offX = 0, offY = 0;
                         int cw = ww, ch = hh;
                         RECT cr;
@@ -555,7 +555,6 @@ static class WinCap
                         }
                         else if (outW == cw && outH == ch)
                         {
-                            buf = null;
                             ms.SetLength(0);
                             frame.Save(ms, codec, ep);
                             if (ms.Length > 0)
