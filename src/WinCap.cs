@@ -349,13 +349,13 @@ static class WinCap
         var ms = new MemoryStream(256 * 1024); // reutilizado por frame
 
         Bitmap frame = null;     // imagen a resolucion NATIVA (lo que se captura)
-        Bitmap resized = null;   // imagen completa de la ventana para PrintWindow
+        Bitmap printed = null;   // imagen completa de la ventana para PrintWindow
         Bitmap scaleDest = null; // imagen destino de la reduccion nativa -> maxW
         Graphics gFrame = null;
-        Graphics gResized = null;
+        Graphics gPrinted = null;
         Graphics gScale = null;
         int nativoW = 0, nativoH = 0;
-        int resizedW = 0, resizedH = 0;
+        int printedW = 0, printedH = 0;
         int scaleW = 0, scaleH = 0;
 
         // The brush is fully transparent, and it clears a bitmap only because each fill below runs
@@ -467,24 +467,24 @@ static class WinCap
                         }
                         if (!ok)
                         {
-                            if (resized == null || resizedW != ww || resizedH != hh)
+                            if (printed == null || printedW != ww || printedH != hh)
                             {
-                                if (gResized != null) { gResized.Dispose(); gResized = null; }
-                                if (resized != null) { resized.Dispose(); resized = null; }
-                                resized = new Bitmap(ww, hh, PixelFormat.Format32bppPArgb);
-                                gResized = Graphics.FromImage(resized);
-                                resizedW = ww; resizedH = hh;
+                                if (gPrinted != null) { gPrinted.Dispose(); gPrinted = null; }
+                                if (printed != null) { printed.Dispose(); printed = null; }
+                                printed = new Bitmap(ww, hh, PixelFormat.Format32bppPArgb);
+                                gPrinted = Graphics.FromImage(printed);
+                                printedW = ww; printedH = hh;
                             }
-                            gResized.CompositingMode = System.Drawing.Drawing2D.CompositingMode.SourceCopy;
-                            gResized.FillRectangle(fondo, new Rectangle(0, 0, ww, hh));
-                            IntPtr dc = gResized.GetHdc();
+                            gPrinted.CompositingMode = System.Drawing.Drawing2D.CompositingMode.SourceCopy;
+                            gPrinted.FillRectangle(fondo, new Rectangle(0, 0, ww, hh));
+                            IntPtr dc = gPrinted.GetHdc();
                             try { ok = PrintWindow(h, dc, 1); }
-                            finally { gResized.ReleaseHdc(dc); }
+                            finally { gPrinted.ReleaseHdc(dc); }
                             // No frame is written when PrintWindow fails. The 120 ms sleep stands
                             // in for the pacing sleep that continue skips.
                             if (!ok) { Thread.Sleep(120); continue; }
                             gFrame.CompositingMode = System.Drawing.Drawing2D.CompositingMode.SourceCopy;
-                            gFrame.DrawImage(resized, new Rectangle(0, 0, cw, ch), offX, offY, cw, ch, GraphicsUnit.Pixel);
+                            gFrame.DrawImage(printed, new Rectangle(0, 0, cw, ch), offX, offY, cw, ch, GraphicsUnit.Pixel);
                         }
                         bool vacio = CuadroVacio(frame);
                         if (vacio)
@@ -499,22 +499,22 @@ static class WinCap
                             // every empty frame gets the extra render.
                             if (!capturaBuena || desde > 400)
                             {
-                                if (resized == null || resizedW != ww || resizedH != hh)
+                                if (printed == null || printedW != ww || printedH != hh)
                                 {
-                                    if (gResized != null) { gResized.Dispose(); gResized = null; }
-                                    if (resized != null) { resized.Dispose(); resized = null; }
-                                    resized = new Bitmap(ww, hh, PixelFormat.Format32bppPArgb);
-                                    gResized = Graphics.FromImage(resized);
-                                    resizedW = ww; resizedH = hh;
+                                    if (gPrinted != null) { gPrinted.Dispose(); gPrinted = null; }
+                                    if (printed != null) { printed.Dispose(); printed = null; }
+                                    printed = new Bitmap(ww, hh, PixelFormat.Format32bppPArgb);
+                                    gPrinted = Graphics.FromImage(printed);
+                                    printedW = ww; printedH = hh;
                                 }
-                                IntPtr dc = gResized.GetHdc();
+                                IntPtr dc = gPrinted.GetHdc();
                                 // Flag 2 is PW_RENDERFULLCONTENT. Its result is not checked; the
                                 // emptiness test below decides whether it helped.
                                 try { PrintWindow(h, dc, 2); }
-                                finally { gResized.ReleaseHdc(dc); }
+                                finally { gPrinted.ReleaseHdc(dc); }
                                 statDWM++;
                                 gFrame.CompositingMode = System.Drawing.Drawing2D.CompositingMode.SourceCopy;
-                                gFrame.DrawImage(resized, new Rectangle(0, 0, cw, ch), offX, offY, cw, ch, GraphicsUnit.Pixel);
+                                gFrame.DrawImage(printed, new Rectangle(0, 0, cw, ch), offX, offY, cw, ch, GraphicsUnit.Pixel);
                                 // A good full render counts as a good capture: it is sent, kept as
                                 // the fallback, and restarts both timers.
                                 if (!CuadroVacio(frame)) { vacio = false; capturaBuena = true; swapFallbackTick = Environment.TickCount; ultimoVacioTick = 0; }
@@ -640,10 +640,10 @@ static class WinCap
             {
                 // Graphics objects are disposed before the bitmaps they were created from.
                 if (gFrame != null) gFrame.Dispose();
-                if (gResized != null) gResized.Dispose();
+                if (gPrinted != null) gPrinted.Dispose();
                 if (gScale != null) gScale.Dispose();
                 if (frame != null) frame.Dispose();
-                if (resized != null) resized.Dispose();
+                if (printed != null) printed.Dispose();
                 if (scaleDest != null) scaleDest.Dispose();
                 // Pairs with timeBeginPeriod(1); the period must be ended with the same value.
                 try { timeEndPeriod(1); } catch (Exception) { }
