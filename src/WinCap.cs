@@ -337,9 +337,9 @@ static class WinCap
 
         // 0 or less means 30; otherwise the value is clamped to 5..30, e.g. 60 gives 30 and 2
         // gives 5.
-        int fpsPedido = fps <= 0 ? 30 : Math.Max(5, Math.Min(30, fps)); // tope real 30 fps
+        int fpsEfectivo = fps <= 0 ? 30 : Math.Max(5, Math.Min(30, fps)); // tope real 30 fps
         // Integer division rounds the interval down: 10 fps gives 100 ms, 30 fps gives 33 ms.
-        int intervalo = Math.Max(1, 1000 / fpsPedido);
+        int intervalo = Math.Max(1, 1000 / fpsEfectivo);
         // Forzar temporizador de 1 ms para que las pausas se respeten con exactitud.
         try { timeBeginPeriod(1); } catch (Exception) { }
         var codec = GetEncoder(ImageFormat.Jpeg);
@@ -618,7 +618,7 @@ static class WinCap
                                     + " escalado=" + statScale
                                     + " hayBueno=" + capturaBuena
                                     + " fpsPedido=" + fps
-                                    + " fpsEfectivo=" + fpsPedido
+                                    + " fpsEfectivo=" + fpsEfectivo
                                     + " msTotal=" + (int)sw.ElapsedMilliseconds);
                                 Console.Error.Flush();
                             }
