@@ -331,7 +331,7 @@ static class WinCap
         IntPtr h = hwndPedido;
         // Looked up once at start; a main window that appears later is not picked up.
         IntPtr ventanaPrincipal = BuscarVentanaPrincipal(hwndPedido);
-        bool malo = false;       // se fuerza el swap a segunda ventana cuando la principal devuelve algo vacio
+        bool enPrincipal = false; // se captura la ventana principal del espejo en vez de la pedida
         bool swapUsado = false;  // el fallback solo se intenta una vez por sesion
         var stdout = Console.OpenStandardOutput();
 
@@ -366,8 +366,8 @@ static class WinCap
             var sw = new Stopwatch();
             byte[] ultimoBueno = null; // frame "no vacio" reutilizado si los vacios se repiten
             bool capturaBuena = false; // ya obtuvimos al menos un frame con buen aspecto
-            int ultimoVacioTick = 0;
-            int swapFallbackTick = 0;
+            int inicioVaciosTick = 0;
+            int ultimoBuenoTick = 0;
             long statFrames = 0, statVacios = 0, statDWM = 0, statRepetido = 0, statPantalla = 0, statOculto = 0, statScale = 0;
             long tLoop = Environment.TickCount + 3000;
 
@@ -492,8 +492,8 @@ static class WinCap
                             statVacios++;
                             // Marks the start of the current run of empty frames. It resets to 0
                             // whenever a frame is good, which restarts the 1200 ms swap timer.
-                            if (ultimoVacioTick == 0) ultimoVacioTick = Environment.TickCount;
-                            int desde = Environment.TickCount - swapFallbackTick;
+                            if (inicioVaciosTick == 0) inicioVaciosTick = Environment.TickCount;
+                            int desde = Environment.TickCount - ultimoBuenoTick;
                             // After a good frame, empty frames within 400 ms are not re-rendered,
                             // and the last good bytes are resent instead. Before any good frame,
                             // every empty frame gets the extra render.
@@ -517,31 +517,31 @@ static class WinCap
                                 gFrame.DrawImage(printed, new Rectangle(0, 0, cw, ch), offX, offY, cw, ch, GraphicsUnit.Pixel);
                                 // A good full render counts as a good capture: it is sent, kept as
                                 // the fallback, and restarts both timers.
-                                if (!CuadroVacio(frame)) { vacio = false; capturaBuena = true; swapFallbackTick = Environment.TickCount; ultimoVacioTick = 0; }
+                                if (!CuadroVacio(frame)) { vacio = false; capturaBuena = true; ultimoBuenoTick = Environment.TickCount; inicioVaciosTick = 0; }
                             }
                             // Swaps to the mirroring app's main window once frames have stayed
                             // empty for more than 1200 ms, e.g. first empty frame at tick 5000 and
                             // still empty at 6300. The continue skips the pacing sleep, so the new
                             // window is captured at once.
-                            if (ventanaPrincipal != IntPtr.Zero && !malo && !swapUsado && ultimoVacioTick != 0 && Environment.TickCount - ultimoVacioTick > 1200)
+                            if (ventanaPrincipal != IntPtr.Zero && !enPrincipal && !swapUsado && inicioVaciosTick != 0 && Environment.TickCount - inicioVaciosTick > 1200)
                             {
-                                malo = true;
+                                enPrincipal = true;
                                 h = ventanaPrincipal;
-                                ultimoVacioTick = 0;
+                                inicioVaciosTick = 0;
                                 capturaBuena = false;
-                                swapFallbackTick = 0;
+                                ultimoBuenoTick = 0;
                                 continue; // recapturar con la ventana principal
                             }
                             // Switches back to the requested window after another 1200 ms of empty
                             // frames. swapUsado limits this return to once per run.
-                            if (malo && !swapUsado && ultimoVacioTick != 0 && Environment.TickCount - ultimoVacioTick > 1200)
-                            { swapUsado = true; malo = false; h = hwndPedido; ultimoVacioTick = 0; capturaBuena = false; swapFallbackTick = 0; continue; }
+                            if (enPrincipal && !swapUsado && inicioVaciosTick != 0 && Environment.TickCount - inicioVaciosTick > 1200)
+                            { swapUsado = true; enPrincipal = false; h = hwndPedido; inicioVaciosTick = 0; capturaBuena = false; ultimoBuenoTick = 0; continue; }
                         }
                         else
                         {
                             capturaBuena = true;
-                            swapFallbackTick = Environment.TickCount;
-                            ultimoVacioTick = 0;
+                            ultimoBuenoTick = Environment.TickCount;
+                            inicioVaciosTick = 0;
                         }
 
                         byte[] buf = null;
