@@ -90,9 +90,9 @@ static class WinCap
             IntPtr win = WindowFromPoint(pt);
             if (win != IntPtr.Zero)
             {
-                IntPtr ini = GetAncestor(win, GA_ROOT);
-                if (ini == IntPtr.Zero) ini = win;
-                if (ini == objetivo) return true;
+                IntPtr raiz = GetAncestor(win, GA_ROOT);
+                if (raiz == IntPtr.Zero) raiz = win;
+                if (raiz == objetivo) return true;
             }
             return false;
         }
@@ -369,7 +369,7 @@ static class WinCap
             int inicioVaciosTick = 0;
             int ultimoBuenoTick = 0;
             long statFrames = 0, statVacios = 0, statDWM = 0, statRepetido = 0, statPantalla = 0, statOculto = 0, statScale = 0;
-            long tLoop = Environment.TickCount + 3000;
+            long proximoStatTick = Environment.TickCount + 3000;
 
             try
             {
@@ -603,9 +603,9 @@ static class WinCap
                         }
                         // Statistics go to stderr about every 3 s, so stdout carries only frames.
                         // fpsPedido logs the argument as given, fpsEfectivo the clamped value.
-                        if (Environment.TickCount >= tLoop)
+                        if (Environment.TickCount >= proximoStatTick)
                         {
-                            tLoop = Environment.TickCount + 3000;
+                            proximoStatTick = Environment.TickCount + 3000;
                             try
                             {
                                 Console.Error.WriteLine("[wincap] hwnd=" + h.ToInt64()
